@@ -1,0 +1,51 @@
+using System.IO;
+using System.Text.Json;
+
+namespace Alvofen.App.Services;
+
+/// <summary>
+/// The user's File Type Settings, kept as settings.json in the app's "WhatsDocs Archive" folder:
+/// { "EnabledExtensions": [".pdf", ".docx"] }.
+/// </summary>
+public static class SettingsService
+{
+    private static readonly string[] DefaultExtensions =
+    [
+        ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".csv", ".rtf", ".odt",
+    ];
+
+    private static string SettingsPath()
+    {
+        var local = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+        var baseDir = !string.IsNullOrEmpty(local)
+            ? Path.Combine(local, "WhatsDocs Archive")
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".whatsdocs-archive");
+        return Path.Combine(baseDir, "settings.json");
+    }
+
+    /// <summary>
+    /// Extensions are compared ignoring case, with or without their leading dot in the file. A
+    /// missing or unreadable settings file gives the default document types.
+    /// </summary>
+    public static HashSet<string> GetEnabledExtensions()
+    {
+        var extensions = DefaultExtensions.AsEnumerable();
+        try
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
+            if (doc.RootElement.TryGetProperty("EnabledExtensions", out var list) && list.ValueKind == JsonValueKind.Array)
+            {
+                extensions = list.EnumerateArray()
+                    .Select(e => e.GetString()?.Trim() ?? "")
+                    .Where(e => e.Length > 0)
+                    .Select(e => e.StartsWith('.') ? e : "." + e)
+                    .ToList();
+            }
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            // No settings file yet, or one that can't be read: the defaults apply.
+        }
+        return new HashSet<string>(extensions, StringComparer.OrdinalIgnoreCase);
+    }
+}
