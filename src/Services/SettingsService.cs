@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Alvofen.App.Services.Import;
 
 namespace Alvofen.App.Services;
 
@@ -14,14 +15,9 @@ public static class SettingsService
         ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".csv", ".rtf", ".odt",
     ];
 
-    private static string SettingsPath()
-    {
-        var local = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-        var baseDir = !string.IsNullOrEmpty(local)
-            ? Path.Combine(local, "WhatsDocs Archive")
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".whatsdocs-archive");
-        return Path.Combine(baseDir, "settings.json");
-    }
+    // The plan storages' base folder, which holds their "imports" folder.
+    private static string SettingsPath() =>
+        Path.Combine(Path.GetDirectoryName(ImportPlanStorage.ImportsDir())!, "settings.json");
 
     /// <summary>
     /// Extensions are compared ignoring case, with or without their leading dot in the file. A
