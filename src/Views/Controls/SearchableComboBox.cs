@@ -43,9 +43,10 @@ public class SearchableComboBox : UserControl
         Content = grid;
 
         _combo.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => OnTextChanged()));
+        // A pick from the list commits, and so does closing the list by leaving the box.
         _combo.DropDownClosed += (_, _) =>
         {
-            if (!_updating && _combo.SelectedItem is LookupOption) Commit();
+            if (!_updating && (_combo.SelectedItem is LookupOption || !IsKeyboardFocusWithin)) Commit();
         };
         _combo.PreviewKeyDown += (_, e) =>
         {
@@ -56,10 +57,10 @@ public class SearchableComboBox : UserControl
             Commit();
             e.Handled = true;
         };
-        // Focus moving into the open list is not leaving the box; the pick commits on close.
-        LostKeyboardFocus += (_, _) =>
+        // While the list is open, leaving the box commits when the list closes.
+        IsKeyboardFocusWithinChanged += (_, e) =>
         {
-            if (!IsKeyboardFocusWithin && !_combo.IsDropDownOpen) Commit();
+            if (!(bool)e.NewValue && !_combo.IsDropDownOpen) Commit();
         };
     }
 
