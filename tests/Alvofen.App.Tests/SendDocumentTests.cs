@@ -50,6 +50,8 @@ public sealed class SendDocumentTests(ArchiveServerFixture server)
         Assert.DoesNotContain(projects, p => p.GetStringOrEmpty("status") != "Open");
         var customers = await CustomersService.GetAllCustomersAsync("steel");
         Assert.Equal("Bharat Steel", Assert.Single(customers).GetStringOrEmpty("customer_name"));
+        Assert.Equal(["Accounts Team", "Audit Team", "Tax Team"],
+            (await TeamsService.GetTeamsForCurrentUserAsync()).Select(t => t.GetStringOrEmpty("name")));
     }
 
     [Fact]
