@@ -299,11 +299,7 @@ public static class ArchiveServerApp
                 : ArchiveStore.Str(a[field]).Equals(value, StringComparison.OrdinalIgnoreCase));
         }
 
-        var orderBy = (string?)query["order_by"] ?? "document_name";
-        var sorted = ((string?)query["sort_by"])?.Equals("desc", StringComparison.OrdinalIgnoreCase) == true
-            ? archives.OrderByDescending(a => ArchiveStore.Str(a[orderBy]), StringComparer.OrdinalIgnoreCase)
-            : archives.OrderBy(a => ArchiveStore.Str(a[orderBy]), StringComparer.OrdinalIgnoreCase);
-        var all = sorted.ToList();
+        var all = ArchiveStore.Sort(archives, (string?)query["order_by"] ?? "document_name", query["sort_by"]).ToList();
         var page = Math.Max(int.TryParse(query["page"], out var p) ? p : 1, 1);
         var pageSize = Math.Max(int.TryParse(query["page_size"], out var s) ? s : 20, 1);
         var records = all.Skip((page - 1) * pageSize).Take(pageSize).Select(a => a.DeepClone()).ToList();
@@ -349,8 +345,7 @@ public static class ArchiveServerApp
             return Results.Json(new { message = new { field, folders, files = Array.Empty<object>() } });
         }
 
-        var files = archives
-            .OrderBy(a => ArchiveStore.Str(a["document_name"]), StringComparer.OrdinalIgnoreCase)
+        var files = ArchiveStore.Sort(archives, "document_name", "asc")
             .Skip(start).Take(length)
             .Select(a => a.DeepClone())
             .ToList();

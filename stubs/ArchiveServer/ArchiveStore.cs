@@ -55,10 +55,7 @@ public sealed class ArchiveStore
         var order = ((string?)query["order_by"] ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (order.Length > 0)
         {
-            var field = order[0];
-            result = order.Length > 1 && order[1].Equals("desc", StringComparison.OrdinalIgnoreCase)
-                ? result.OrderByDescending(r => Str(r[field]), StringComparer.OrdinalIgnoreCase)
-                : result.OrderBy(r => Str(r[field]), StringComparer.OrdinalIgnoreCase);
+            result = Sort(result, order[0], order.Length > 1 ? order[1] : "asc");
         }
 
         result = result.Skip(int.TryParse(query["limit_start"], out var start) ? start : 0);
@@ -72,6 +69,14 @@ public sealed class ArchiveStore
             : JsonSerializer.Deserialize<List<string>>((string)query["fields"]!);
         return result.Select(r => Project(r, fields)).ToList();
     }
+
+    /// <summary>
+    /// By the field's text, ignoring case; direction "desc" sorts down, anything else up.
+    /// </summary>
+    public static IEnumerable<JsonObject> Sort(IEnumerable<JsonObject> rows, string field, string? direction) =>
+        string.Equals(direction, "desc", StringComparison.OrdinalIgnoreCase)
+            ? rows.OrderByDescending(r => Str(r[field]), StringComparer.OrdinalIgnoreCase)
+            : rows.OrderBy(r => Str(r[field]), StringComparer.OrdinalIgnoreCase);
 
     public static JsonObject Project(JsonObject row, IReadOnlyCollection<string>? fields)
     {

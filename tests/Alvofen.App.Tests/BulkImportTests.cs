@@ -21,6 +21,19 @@ public sealed class BulkImportTests(ArchiveServerFixture server)
         return (plan, TemplateImportPlanStorage.NewPlanPath(plan.PlanId));
     }
 
+    /// <summary>
+    /// Signed in, with fresh plan folders: one file under an "Audit" folder, scanned with the first
+    /// preset.
+    /// </summary>
+    private async Task<(List<TemplateRow> Rows, string Root, string File)> ScanOneFileAsync(string fileName)
+    {
+        await server.SignInAsync();
+        ArchiveServerFixture.UseNewAppDataDir();
+        var root = ArchiveServerFixture.NewTempDir();
+        var file = MakeFile(root, Path.Combine("Audit", fileName));
+        return (TemplateFolderScanService.Scan(root, true, TemplateHierarchyRule.Presets[0]), root, file);
+    }
+
     [Fact]
     public async Task A_scanned_folder_is_imported_and_its_plan_completed()
     {
@@ -55,11 +68,7 @@ public sealed class BulkImportTests(ArchiveServerFixture server)
     [Fact]
     public async Task A_failed_row_is_kept_resumable_and_retried()
     {
-        await server.SignInAsync();
-        ArchiveServerFixture.UseNewAppDataDir();
-        var root = ArchiveServerFixture.NewTempDir();
-        var file = MakeFile(root, Path.Combine("Audit", "Notes.txt"));
-        var rows = TemplateFolderScanService.Scan(root, true, TemplateHierarchyRule.Presets[0]);
+        var (rows, root, file) = await ScanOneFileAsync("Notes.txt");
         var (plan, planPath) = NewPlan();
         File.Delete(file);
 
@@ -77,11 +86,7 @@ public sealed class BulkImportTests(ArchiveServerFixture server)
     [Fact]
     public async Task A_cancelled_run_uploads_nothing_more_and_stays_resumable()
     {
-        await server.SignInAsync();
-        ArchiveServerFixture.UseNewAppDataDir();
-        var root = ArchiveServerFixture.NewTempDir();
-        MakeFile(root, Path.Combine("Audit", "One.pdf"));
-        var rows = TemplateFolderScanService.Scan(root, true, TemplateHierarchyRule.Presets[0]);
+        var (rows, _, _) = await ScanOneFileAsync("One.pdf");
         var (plan, planPath) = NewPlan();
 
         await new BulkImportTemplateService().RunAsync(rows, rows, plan, planPath, new CancellationToken(canceled: true));
@@ -94,11 +99,7 @@ public sealed class BulkImportTests(ArchiveServerFixture server)
     [Fact]
     public async Task Sources_are_deleted_after_archiving_when_the_plan_says_so()
     {
-        await server.SignInAsync();
-        ArchiveServerFixture.UseNewAppDataDir();
-        var root = ArchiveServerFixture.NewTempDir();
-        var file = MakeFile(root, Path.Combine("Audit", "Delete me.pdf"));
-        var rows = TemplateFolderScanService.Scan(root, true, TemplateHierarchyRule.Presets[0]);
+        var (rows, _, file) = await ScanOneFileAsync("Delete me.pdf");
         var (plan, planPath) = NewPlan(deleteSource: true);
 
         await new BulkImportTemplateService().RunAsync(rows, rows, plan, planPath, CancellationToken.None);

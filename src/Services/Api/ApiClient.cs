@@ -50,9 +50,7 @@ public static class ApiClient
 
     public static Task<JsonElement> PostAsync(string path, object body)
     {
-        var request = NewRequest(HttpMethod.Post, path);
-        request.Content = JsonContent.Create(body, body.GetType());
-        return SendAsync(request, CancellationToken.None);
+        return SendAsync(NewJsonPost(path, body), CancellationToken.None);
     }
 
     /// <summary>
@@ -61,9 +59,14 @@ public static class ApiClient
     public static async Task<JsonElement> PostJsonAsync(string path, object body, int timeoutSeconds)
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
+        return await SendAsync(NewJsonPost(path, body), cts.Token);
+    }
+
+    private static HttpRequestMessage NewJsonPost(string path, object body)
+    {
         var request = NewRequest(HttpMethod.Post, path);
         request.Content = JsonContent.Create(body, body.GetType());
-        return await SendAsync(request, cts.Token);
+        return request;
     }
 
     public static async Task<byte[]> GetBytesAsync(string url, CancellationToken token)

@@ -51,9 +51,7 @@ public class SearchableComboBox : UserControl
         _combo.PreviewKeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter) return;
-            _updating = true;
-            _combo.IsDropDownOpen = false;
-            _updating = false;
+            Quietly(() => _combo.IsDropDownOpen = false);
             Commit();
             e.Handled = true;
         };
@@ -124,18 +122,27 @@ public class SearchableComboBox : UserControl
 
     private void Select(LookupOption? option, string text)
     {
-        _updating = true;
-        try
+        Quietly(() =>
         {
             _combo.ItemsSource = _options;
             _combo.SelectedItem = option;
             _combo.Text = option?.Label ?? text;
+        });
+        UpdatePlaceholder();
+    }
+
+    // Makes a change of the control's own, which the handlers don't take as the user's.
+    private void Quietly(Action change)
+    {
+        _updating = true;
+        try
+        {
+            change();
         }
         finally
         {
             _updating = false;
         }
-        UpdatePlaceholder();
     }
 
     private void OnTextChanged()
@@ -148,18 +155,13 @@ public class SearchableComboBox : UserControl
         var filtered = text.Length == 0
             ? _options
             : _options.Where(o => o.Label.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList();
-        _updating = true;
-        try
+        Quietly(() =>
         {
             _combo.ItemsSource = filtered;
             _combo.SelectedItem = null;
             _combo.Text = text;
             _combo.IsDropDownOpen = filtered.Count > 0 && text.Length > 0;
-        }
-        finally
-        {
-            _updating = false;
-        }
+        });
         // Opening the list selects the whole text; the caret goes back to the end so typing goes on.
         if (_combo.Template?.FindName("PART_EditableTextBox", _combo) is TextBox box)
         {
