@@ -21,6 +21,11 @@ public static class DocumentInfoService
     };
 
     /// <summary>
+    /// The document types the app knows, which are also the default File Type Settings.
+    /// </summary>
+    public static IEnumerable<string> KnownExtensions => FileTypes.Keys;
+
+    /// <summary>
     /// FileType is "" for a type the app doesn't know, so the caller shows the extension instead.
     /// </summary>
     public static DocumentInfo GetDocumentInfo(string path)

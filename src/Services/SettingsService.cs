@@ -10,22 +10,17 @@ namespace Alvofen.App.Services;
 /// </summary>
 public static class SettingsService
 {
-    private static readonly string[] DefaultExtensions =
-    [
-        ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".csv", ".rtf", ".odt",
-    ];
-
     // The plan storages' base folder, which holds their "imports" folder.
     private static string SettingsPath() =>
         Path.Combine(Path.GetDirectoryName(ImportPlanStorage.ImportsDir())!, "settings.json");
 
     /// <summary>
     /// Extensions are compared ignoring case, with or without their leading dot in the file. A
-    /// missing or unreadable settings file gives the default document types.
+    /// missing or unreadable settings file gives the document types the app knows.
     /// </summary>
     public static HashSet<string> GetEnabledExtensions()
     {
-        var extensions = DefaultExtensions.AsEnumerable();
+        var extensions = DocumentInfoService.KnownExtensions;
         try
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath()));
