@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 
 namespace Alvofen.App.Services.Api;
@@ -19,12 +18,11 @@ public static class ArchiveService
         string team_member,
         string document_status)
     {
-        var bytes = await File.ReadAllBytesAsync(filePath);
         var body = new Dictionary<string, object?>
         {
             ["document_name"] = document_name,
             ["document_category"] = document_category,
-            ["file_attachment"] = "data:" + FileMimeTypes.GetMimeType(filePath) + ";base64," + Convert.ToBase64String(bytes),
+            ["file_attachment"] = await ArchiveTemplateService.ReadAsDataUrlAsync(filePath),
             ["project"] = project,
             ["customer"] = customer,
             ["task"] = task,

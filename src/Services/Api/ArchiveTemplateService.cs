@@ -45,6 +45,15 @@ public static class ArchiveTemplateService
     }
 
     /// <summary>
+    /// The file as the server takes file_attachment: "data:MIME;base64,...".
+    /// </summary>
+    public static async Task<string> ReadAsDataUrlAsync(string filePath)
+    {
+        var bytes = await File.ReadAllBytesAsync(filePath);
+        return "data:" + FileMimeTypes.GetMimeType(filePath) + ";base64," + Convert.ToBase64String(bytes);
+    }
+
+    /// <summary>
     /// The whole file is held in memory twice, once as bytes and once as base64, which is about 4/3
     /// the size. A 3 MB ZIP becomes roughly a 4 MB string.
     /// </summary>
@@ -55,9 +64,7 @@ public static class ArchiveTemplateService
     {
         // Await so we never block the UI thread while reading/encoding the
         // archive (which can be many megabytes for a ZIP).
-        var bytes = await File.ReadAllBytesAsync(filePath);
-        var mime = FileMimeTypes.GetMimeType(filePath);
-        var dataUrl = "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
+        var dataUrl = await ReadAsDataUrlAsync(filePath);
         // The status is always sent as "Final". Callers cannot choose a different one.
         return new Dictionary<string, object?>
         {
