@@ -255,21 +255,9 @@ public static class ArchiveServerApp
             return Results.Json(new { success = false, message = "file_attachment must be a base64 data URL." });
         }
 
-        if (!store.Table("Document Category").Any(c => ArchiveStore.Str(c["document_category"]).Equals(category, StringComparison.OrdinalIgnoreCase)))
-        {
-            store.Table("Document Category").Add(new JsonObject { ["name"] = category, ["document_category"] = category });
-        }
-        if (!store.Table("Document Names").Any(n =>
-                ArchiveStore.Str(n["document_names"]).Equals(documentName, StringComparison.OrdinalIgnoreCase)
-                && ArchiveStore.Str(n["document_category"]).Equals(category, StringComparison.OrdinalIgnoreCase)))
-        {
-            store.Table("Document Names").Add(new JsonObject
-            {
-                ["name"] = $"DN-{store.NextNumber():D5}",
-                ["document_names"] = documentName,
-                ["document_category"] = category,
-            });
-        }
+        // Either is created only when new; a duplicate is refused and the existing one stays.
+        CreateMaster(store, "Document Category", new JsonObject { ["document_category"] = category });
+        CreateMaster(store, "Document Names", new JsonObject { ["document_names"] = documentName, ["document_category"] = category });
 
         var template = new JsonObject
         {
