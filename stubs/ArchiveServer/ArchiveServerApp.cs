@@ -180,10 +180,14 @@ public static class ArchiveServerApp
             return Error(409, $"{doctype} {Text(body, required[0])} already exists");
         }
 
-        var record = new JsonObject
+        var name = Text(body, required[0]);
+        // A new document name takes the next number that no record of its table holds.
+        if (doctype == "Document Names")
         {
-            ["name"] = doctype == "Document Names" ? $"DN-{store.NextNumber():D5}" : Text(body, required[0]),
-        };
+            do name = $"DN-{store.NextNumber():D5}";
+            while (table.Any(r => ArchiveStore.Str(r["name"]) == name));
+        }
+        var record = new JsonObject { ["name"] = name };
         foreach (var field in required) record[field] = Text(body, field);
         table.Add(record);
         return Results.Json(new { data = record.DeepClone() });

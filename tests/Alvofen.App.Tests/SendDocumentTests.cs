@@ -59,9 +59,13 @@ public sealed class SendDocumentTests(ArchiveServerFixture server)
     {
         await server.SignInAsync();
         var category = "Category " + Guid.NewGuid().ToString("N")[..8];
+        // A record already holds the id that the server's next number would give.
+        var names = server.Store.Table("Document Names");
+        names.Add(new() { ["name"] = $"DN-{server.Store.NextNumber() + 1:D5}", ["document_names"] = "Taken", ["document_category"] = "Tax" });
 
         await DocumentsService.CreateDocumentCategoryAsync(" " + category + " ");
         var name = await DocumentsService.CreateDocumentNameAsync("Engagement Letter", category);
+        Assert.Single(names, n => (string?)n["name"] == name.GetStringOrEmpty("name"));
         var year = await FiscalYearsService.CreateFiscalYearAsync("2031-2032");
 
         Assert.Contains(category, await DocumentsService.GetDocumentCategoriesAsync());
