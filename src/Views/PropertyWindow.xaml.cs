@@ -478,7 +478,7 @@ public partial class PropertyWindow : Window
 
     /// <summary>
     /// While a create call runs, all three add buttons are disabled so two creations cannot
-    /// overlap.
+    /// overlap. When it ends, the status line keeps the result the call has set.
     /// </summary>
     private void SetCreatingOption(bool isCreating, string message = "")
     {
@@ -487,7 +487,10 @@ public partial class PropertyWindow : Window
         AddFiscalYearButton.IsEnabled = !isCreating;
         ProgressIndicator.Visibility = isCreating ? Visibility.Visible : Visibility.Collapsed;
         StatusLabel.Foreground = MutedBrush;
-        StatusLabel.Text = message;
+        if (isCreating)
+        {
+            StatusLabel.Text = message;
+        }
     }
 
     private async Task AddDocumentCategoryAsync()
@@ -503,12 +506,12 @@ public partial class PropertyWindow : Window
         {
             var created = await DocumentsService.CreateDocumentCategoryAsync(category);
             // Uses the first non-empty value in argument order. If the response carries none of
-            // these fields, it uses the category selected now.
+            // these fields, it uses the typed category.
             var label = FirstNonEmptyLabel(
                 created.GetStringOrEmpty("document_category"),
                 created.GetStringOrEmpty("category"),
                 created.GetStringOrEmpty("name"),
-                DocCategoryField.GetSelectedLabel());
+                category);
             DocCategoryField.PrependAndSelect(label, label);
             StatusLabel.Text = "Document category created.";
         }
@@ -543,7 +546,7 @@ public partial class PropertyWindow : Window
                 created.GetStringOrEmpty("document_names"),
                 created.GetStringOrEmpty("document_name"),
                 created.GetStringOrEmpty("name"),
-                DocNameField.GetSelectedLabel());
+                name);
             var returnedCategory = created.GetStringOrEmpty("document_category");
             // Prefers the category the server reports. Otherwise it uses the category field, which
             // PromptDocumentName has just set.

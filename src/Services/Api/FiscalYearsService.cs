@@ -39,10 +39,8 @@ public static class FiscalYearsService
         // Only the text before the first '-' or '_' is parsed. For "2026-2027", the start year is
         // 2026.
         var startPart = trimmed.Split(new[] { '-', '_' })[0].Trim();
-        if (!int.TryParse(startPart, out var startYear))
+        if (!int.TryParse(startPart, out var startYear) || startYear is < 1000 or > 9998)
         {
-            // Any integer passes, not only four-digit ones. A value outside 1–9998 makes the
-            // DateTime constructor throw ArgumentOutOfRangeException.
             throw new ArgumentException("Enter a year starting with a 4-digit number, e.g. 2026-2027.");
         }
 
