@@ -658,7 +658,7 @@ public partial class PropertyWindow : Window
         var add = new Button
         {
             Content = "Add",
-            Style = (Style)FindResource("SendButtonStyle2"),
+            Style = (Style)FindResource("SendButtonStyle"),
             Padding = new Thickness(16, 6, 16, 6),
         };
         buttonRow.Children.Add(cancel);
@@ -735,7 +735,7 @@ public partial class PropertyWindow : Window
         var add = new Button
         {
             Content = "Add",
-            Style = (Style)FindResource("SendButtonStyle2"),
+            Style = (Style)FindResource("SendButtonStyle"),
             Padding = new Thickness(16, 6, 16, 6),
         };
         buttonRow.Children.Add(cancel);

@@ -140,11 +140,11 @@ public static class ArchiveTemplateService
         }
 
         var success = result.GetPropertyOrNull("success");
-        var stage = result.GetPropertyOrNull("status");
+        var status = result.GetPropertyOrNull("status");
         // Only a literal JSON false counts as failure. A missing flag, "false" as a string, or 0
         // all pass.
         var logicalFailure = (success is { ValueKind: JsonValueKind.False })
-                             || (stage is { ValueKind: JsonValueKind.False });
+                             || (status is { ValueKind: JsonValueKind.False });
         if (logicalFailure)
         {
             var message = result.GetStringOrEmpty("message");

@@ -63,7 +63,7 @@ public static class TemplateFolderScanService
             };
             // Validates each row as it is built so the caller gets rows that already carry a
             // status.
-            row.RevalidateStatus(input: true);
+            row.RevalidateStatus(fromScan: true);
             rows.Add(row);
         }
         return rows;
