@@ -42,10 +42,9 @@ public sealed class IpcService : IDisposable
                     await WriteMessageAsync(server, "OK", token);
                     // Reply "OK" is sent before the event is queued, so the sender's success does
                     // not mean the file was handled.
-                    var captured = incoming;
                     // Raised on the UI thread without waiting, so the pipe is answered and
                     // recreated before handlers run.
-                    Application.Current?.Dispatcher.BeginInvoke(() => FileReceived?.Invoke(captured));
+                    Application.Current?.Dispatcher.BeginInvoke(() => FileReceived?.Invoke(incoming));
                 }
                 else
                 {

@@ -261,7 +261,7 @@ public partial class PropertyWindow : Window
         _docNameToCategory.Clear();
         // Old names are removed before loading, so a name from the previous category cannot be
         // picked while the new list is on its way.
-        DocNameField.SetOptions(System.Linq.Enumerable.Empty<LookupOption>());
+        DocNameField.SetOptions(Enumerable.Empty<LookupOption>());
 
         // With an empty category, names cannot be chosen at all.
         if (category.Length == 0)
@@ -337,12 +337,12 @@ public partial class PropertyWindow : Window
 
         if (!hasSelection)
         {
-            ProjectField.SetOptions(System.Linq.Enumerable.Empty<LookupOption>());
+            ProjectField.SetOptions(Enumerable.Empty<LookupOption>());
             ProjectField.Placeholder = "Select customer first";
             // No await follows here, so bumping the token is what stops a task fetch that is still
             // running from refilling TaskField after the customer is cleared.
             _taskLoadToken++;    // invalidate any in-flight task fetch
-            TaskField.SetOptions(System.Linq.Enumerable.Empty<LookupOption>());
+            TaskField.SetOptions(Enumerable.Empty<LookupOption>());
             TaskField.Placeholder = "Select customer first";
             return;
         }
@@ -412,7 +412,7 @@ public partial class PropertyWindow : Window
         // Every task load takes a new token, so only the most recent request (project, customer or
         // clear) may fill TaskField. Any older response that arrives later is dropped.
         var token = ++_taskLoadToken;
-        TaskField.SetOptions(System.Linq.Enumerable.Empty<LookupOption>());
+        TaskField.SetOptions(Enumerable.Empty<LookupOption>());
         TaskField.Placeholder = "Loading tasks...";
         try
         {
@@ -430,10 +430,10 @@ public partial class PropertyWindow : Window
 
     private async Task LoadTasksForCustomerAsync(string customerId)
     {
-        // The same token scheme as the project path: a newer load or a customer clear at 403 makes
-        // this result stale.
+        // The same token scheme as the project path: a newer load or a customer clear in
+        // OnCustomerCommitted makes this result stale.
         var token = ++_taskLoadToken;
-        TaskField.SetOptions(System.Linq.Enumerable.Empty<LookupOption>());
+        TaskField.SetOptions(Enumerable.Empty<LookupOption>());
         TaskField.Placeholder = "Loading tasks...";
         // A customer's tasks are fetched across all of its projects, matched by exact,
         // case-sensitive equality on the project's "customer" field.
